@@ -1,0 +1,36 @@
+using com.beltelor.LORVARELLib.Android;
+using UnityEngine;
+
+namespace com.beltelor.LORVARELGame.AdNetworks {
+internal class InLocoMediaInterstitial {
+  volatile AndroidJavaObject interstitialAd;
+  public readonly InLocoMediaInterstitialListener listener;
+  public bool ready { get; private set; }
+  public bool failed { get; private set; }
+
+  public InLocoMediaInterstitial(InLocoMediaInterstitialListener listener) {
+    this.listener = listener;
+    listener.adReady += () => ready = true;
+    // Failure does not clear ready.
+    listener.adError += ((string err) => failed = true);
+    AndroidActivity.runOnUI(loadInterstitial);
+  }
+
+  void loadInterstitial() {
+    var ajo = Droid.jo(
+      "com.beltelor.inlocomedia_unity_adapter.Interstitial", listener
+    );
+    ajo.Call("loadAd");
+    // Assigned after loadAd so other threads only see a started object.
+    this.interstitialAd = ajo;
+  }
+
+  public bool show() {
+    var isReady = ready;
+    // Only reachable once adReady has fired; calling before the UI-thread load assigns the field
+    // would hit a null object.
+    if (isReady) interstitialAd.Call("show");
+    return isReady;
+  }
+}
+}
