@@ -5,7 +5,7 @@ using UnityEngine;
 namespace com.beltelor.LORVARELGame.AdNetworks {
     class InLocoMediaBannerListener : BaseAdListener {
         public event System.Action adReady;
-        public event System.Act<string> adError;
+        public event System.Action<string> adError;
         public event System.Action adLeftApplication;
 
         /// <summary>

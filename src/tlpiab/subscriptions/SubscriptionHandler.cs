@@ -24,7 +24,7 @@ namespace com.beltelor.LORVARELGame.tlpiab.subscriptions {
             // factory; every other platform or store yields None, so callers must handle no
             // subscription support.
             factory = Application.platform == RuntimePlatform.Android && GeneratedBuildInfo.iapStore.exists(Store.FirstParty)
-                ? new Factory(SubscriptionHandlerAndroid.create).some()
+                ? new Factory(SubscriptionHandlerAndroid.a).some()
                 : Option<Factory>.None;
         }
     }
