@@ -20,15 +20,14 @@ internal class InLocoMediaInterstitial {
     var ajo = Droid.jo(
       "com.beltelor.inlocomedia_unity_adapter.Interstitial", listener
     );
-    ajo.Call("loadAd");
-    // Assigned after loadAd so other threads only see a started object.
+    // Assigned before loadAd, as adReady may fire before loadAd returns.
     this.interstitialAd = ajo;
+    ajo.Call("loadAd");
   }
 
   public bool show() {
     var isReady = ready;
-    // Only reachable once adReady has fired; calling before the UI-thread load assigns the field
-    // would hit a null object.
+    // Only reachable once adReady has fired, which is after the UI-thread load assigned the field.
     if (isReady) interstitialAd.Call("show");
     return isReady;
   }
